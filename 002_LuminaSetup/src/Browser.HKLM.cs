@@ -64,6 +64,10 @@ public static class BrowserExtension
         return null;
     }
 
+    /// <summary>The extension package is side-loaded only with an id and its folder in the install folder.</summary>
+    public static bool HasPackage(string installDir) =>
+        ChromiumId.Length > 0 && Directory.Exists(Path.Combine(installDir, "extension"));
+
     public static void Register(IReadOnlyCollection<string> browserIds)
     {
         // Ids for browsers that are not installed are ignored. Repeated ids have no extra effect,

@@ -505,7 +505,7 @@ public sealed class SetupWindow : Window
         // Nothing selected means no extension at all, which is what an unchecked "Pass" box
         // always meant. Sending an empty set would otherwise be read as "all of them".
         IReadOnlyCollection<string> which = optPass.IsChecked == true ? passBrowsers.ToArray() : [];
-        var options = new InstallOptions(autostart, shortcut, which, Extension: true);
+        var options = new InstallOptions(autostart, shortcut, which, LaunchAfter: false);
         // Created on the UI thread, so Report is posted back to that thread even though Install
         // runs on a worker.
         var progress = new Progress<(double, string)>(Report);

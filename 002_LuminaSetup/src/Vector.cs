@@ -21,7 +21,7 @@ internal static class Vector
 
     /// <summary>A 22pt icon (or larger) whose strokes draw themselves once.</summary>
     public static FrameworkElement DrawOn(string data, Color color, double size = 22,
-                                          double delaySeconds = 0, double thickness = 1.8)
+                                          double delay = 0, double duration = 1.1, double thickness = 1.8)
     {
         // The path data is in 24x24 grid units, matching the Canvas below.
         var geom = Geometry.Parse(data);
@@ -45,9 +45,9 @@ internal static class Vector
         // Once the glyph is loaded, animate the dash offset to reveal the line like ink.
         path.Loaded += (_, _) =>
             path.BeginAnimation(Shape.StrokeDashOffsetProperty, new DoubleAnimation(len, 0,
-                TimeSpan.FromSeconds(1.1))
+                TimeSpan.FromSeconds(duration))
             {
-                BeginTime = TimeSpan.FromSeconds(delaySeconds),
+                BeginTime = TimeSpan.FromSeconds(delay),
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut },
             });
 
