@@ -498,7 +498,7 @@ public sealed class Controller
                 WaitKeysUp(() => GrabSelection(text =>
                 {
                     if (text == null) ShowToast("Select some text first", "then press the shortcut again", Theme.Icons["info"], "#64D2FF", 2600);
-                    else { aiSelection = text; RunAiTask(AiTask.SummarizeTldr); }
+                    else { aiSelection = text; RunAiTask(AiTask.Summarize); }
                 }));
                 break;
         }
@@ -599,8 +599,8 @@ public sealed class Controller
             return;
         }
         // Summaries are shown only and cannot replace the selection.
-        AiCard.ShowResult(AiClient.Labels[task].Label, original, result.Text, canReplace: task != AiTask.SummarizeTldr,
-                          remaining: result.RemainingToday);
+        AiCard.ShowResult(AiClient.Labels[task].Label, original, result.Text, canReplace: task != AiTask.Summarize,
+                          remainingToday: result.RemainingToday);
         Place(AiCard);
     }
 

@@ -23,7 +23,7 @@ public sealed partial class UiaWorker
 
     public FocusInfo Focus { get; private set; } = new();           // safe to read plainly
 
-    public System.Collections.Concurrent.ConcurrentDictionary<nint, (string pos, System.DateTime ts)> Urls { get; }
+    public System.Collections.Concurrent.ConcurrentDictionary<nint, (string Url, System.DateTime Ts)> Urls { get; }
         = new();
 
     public bool Available { get; private set; }

@@ -26,10 +26,10 @@ public sealed class AboutPage : Ui.Page
 
         Body.Children.Add(Section("Privacy"));
         Body.Children.Add(new Card()
-            .Add(Row("Local by default", "Dictionary, grammar rules and your memory all live on this PC (%APPDATA%\\Lumina)."))
-            .Add(Row("Never stores your text", "Only word counts and short word pairs are remembered, and you can inspect or erase them in Memory."))
-            .Add(Row("Sensitive places are skipped", "Password fields, private windows, excluded apps and sites are never read."))
-            .Add(Row("No telemetry", "Lumina only goes online for your account, AI on text you select, and Memory Sync if you turn it on.")));
+            .Add(Row("Local by default", "Dictionary, grammar rules and your memory all live on this PC (%APPDATA%\\Lumina).", null))
+            .Add(Row("Never stores your text", "Only word counts and short word pairs are remembered, and you can inspect or erase them in Memory.", null))
+            .Add(Row("Sensitive places are skipped", "Password fields, private windows, excluded apps and sites are never read.", null))
+            .Add(Row("No telemetry", "Lumina only goes online for your account, AI on text you select, and Memory Sync if you turn it on.", null)));
 
         var version = typeof(App).Assembly.GetName().Version;
         // If the assembly has no version, this falls back to showing 2.0.

@@ -8,6 +8,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using Lumina.App.Native;
 using Lumina.App.Ui;
+using Page = Lumina.App.Ui.Page;
 using Lumina.Core;
 using static Lumina.App.Ui.Page;
 using static Lumina.App.Ui.Theme;

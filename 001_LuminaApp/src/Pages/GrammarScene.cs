@@ -67,7 +67,7 @@ internal sealed class GrammarScene : Scene
         field.Plain("");
         await Anim.Delay(500, ct);
         await field.TypeInto("", "Their going home. ", ct, 80);
-        field.Set(("Their", Theme.Bad), (" going home. ", null));
+        field.Set(("Their", Theme.Bad, true), (" going home. ", null, false));
 
         Anim.Pop(ring, 300, 0.6);
         await Anim.Delay(250, ct);
@@ -90,7 +90,7 @@ internal sealed class GrammarScene : Scene
         await PressAll(tab.keys, ct);
         Anim.Fade(pill, 0, 160);
         Anim.Fade(ring, 0, 200);
-        field.Set(("They're", Theme.Good), (" going home. ", null));
+        field.Set(("They're", Theme.Good, false), (" going home. ", null, false));
         // Opacity must be set before drawing on, since the reset leaves the tick invisible.
         check.Opacity = 1; Anim.DrawOn(check, 450, 0);
         await Anim.Delay(900, ct);

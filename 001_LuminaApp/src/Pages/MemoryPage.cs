@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Lumina.App.Ui;
+using Page = Lumina.App.Ui.Page;
 using Lumina.Core;
 using Microsoft.Win32;
 using System.IO;

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Lumina.App.Native;
 using Lumina.App.Ui;
+using Page = Lumina.App.Ui.Page;
 using Lumina.Core;
 
 namespace Lumina.App.Pages;

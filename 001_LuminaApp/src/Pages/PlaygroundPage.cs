@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Lumina.App.Native;
 using Lumina.App.Ui;
+using Page = Lumina.App.Ui.Page;
 
 namespace Lumina.App.Pages;
 

@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using Lumina.App.Engine;
 using Lumina.App.Native;
 using Lumina.App.Ui;
+using Page = Lumina.App.Ui.Page;
 
 namespace Lumina.App.Pages;
 

@@ -83,7 +83,7 @@ public sealed class SpeedChart : FrameworkElement
             t,
             System.Globalization.CultureInfo.CurrentUICulture,
             FlowDirection.LeftToRight,
-            new Typeface(Theme.UiFont),
+            new Typeface(Theme.UiFont, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
             11,
             faint,
             dpi);

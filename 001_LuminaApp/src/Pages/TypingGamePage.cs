@@ -1,3 +1,14 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Lumina.App.Game;
+using Lumina.App.Ui;
+using Page = Lumina.App.Ui.Page;
+
 namespace Lumina.App.Pages;
 
 /// <summary>Lumina Type — a typing game that doubles as practice with your learned rules.</summary>

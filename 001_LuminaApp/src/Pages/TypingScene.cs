@@ -78,9 +78,9 @@ internal sealed class TypingScene : Scene
         await Anim.Delay(500, ct);
         await field.TypeInto("", "i think teh", ct, 85);
         await Anim.Delay(250, ct);
-        field.Set(("i think ", null), ("teh", Theme.Bad));
+        field.Set(("i think ", null, false), ("teh", Theme.Bad, true));
         await Anim.Delay(320, ct);
-        field.Set(("I", Theme.Good), (" think ", null), ("the", Theme.Good), (" ", null));
+        field.Set(("I", Theme.Good, false), (" think ", null, false), ("the", Theme.Good, false), (" ", null, false));
         Anim.Pop(toast, 360, 0.9);
         await Anim.Delay(700, ct);
 
@@ -114,7 +114,7 @@ internal sealed class TypingScene : Scene
             Anim.Fade(accept.el, 0, 220);
         }
         Anim.Fade(pill, 0, 180);
-        field.Set(("I think the ", null), ("thank", Theme.Good), (" ", null));
+        field.Set(("I think the ", null, false), ("thank", Theme.Good, false), (" ", null, false));
         await Anim.Delay(500, ct);
 
         field.Plain("I think the thank ");

@@ -119,7 +119,7 @@ internal sealed class WelcomeScene : Scene
 
         foreach (Border chip in chips.Children)
         {
-            Anim.Pop(chip, 380, overshoot: 0.7);
+            Anim.Pop(chip, 380, from: 0.7);
             await Anim.Delay(140, ct);
         }
         // Holds the finished frame before fading the fill; the next pass then restarts from the
