@@ -1,0 +1,69 @@
+using Lumina.Core;
+
+namespace Lumina.Tests;
+
+/// <summary>The checker built as the Controller builds it.</summary>
+public class GrammarTests
+{
+    private static (GrammarChecker Checker, Settings S, Store Store, Lexicon Lex) Make()
+    {
+        var (s, store, lex) = Temp.Core();
+        return (new GrammarChecker(new LexiconForGrammar(lex), new StoreForGrammar(store), new SettingsForGrammar(s)), s, store, lex);
+    }
+
+    [Theory]
+    [InlineData("Their going home.", "Their", "They're", "grammar")]
+    [InlineData("She dont like it.", "dont", "doesn't", "grammar")]
+    [InlineData("I could of known.", "of", "have", "grammar")]
+    [InlineData("We recieved it.", "recieved", "received", "spelling")]
+    [InlineData("How are you.", ".", "?", "punctuation")]
+    [InlineData("Hi , there.", " ", "", "punctuation")]
+    [InlineData("Really!! Yes.", "!!", "!", "punctuation")]
+    [InlineData("We met in order to talk.", "in order to", "to", "clarity")]
+    public void EachCategoryFindsItsExampleAndGivesTheFix(string text, string original, string replacement, string category)
+    {
+        var issue = Assert.Single(Make().Checker.Check(text, checkTrailing: false));
+        Assert.Equal((original, replacement, category), (issue.Original, issue.Replacement, issue.Category));
+        Assert.Equal(original, text[issue.Start..issue.End]);
+        Assert.True(GrammarInfo.Info.ContainsKey(issue.Rule));
+    }
+
+    [Fact]
+    public void IssuesComeInTextOrder_AndAnAppliedFixIsNotReportedAgain()
+    {
+        var (checker, _, _, _) = Make();
+        var text = "Their going home. she dont know.";
+        var issues = checker.Check(text, false);
+        Assert.Equal(["Their", "she", "dont"], issues.Select(i => i.Original));
+        var first = issues[0];
+        text = text[..first.Start] + first.Replacement + text[first.End..];
+        Assert.DoesNotContain(checker.Check(text, false), i => i.Rule == first.Rule);
+    }
+
+    [Fact]
+    public void PinnedWordsMutedRulesAndSwitchedOffCategoriesAreLeftOut()
+    {
+        var (checker, s, store, _) = Make();
+        Assert.Single(checker.Check("We use Zorblat daily.", false));
+        store.PinWord("zorblat");
+        Assert.Empty(checker.Check("We use Zorblat daily.", false));
+
+        store.IgnoreGrammar("confusable");
+        Assert.Empty(checker.Check("Their going home.", false));
+        s.GrammarCategories = new() { ["clarity"] = false };
+        Assert.Empty(checker.Check("We met in order to talk.", false));
+    }
+
+    [Fact]
+    public void NoSpellingBeforeTheLexiconIsReady_AndTrailingSpaceOnlyWhenAsked()
+    {
+        var s = new Settings();
+        var store = new Store(Path.Combine(Temp.Dir(), "memory.json"));
+        var checker = new GrammarChecker(new LexiconForGrammar(new Lexicon(store, s)), new StoreForGrammar(store), new SettingsForGrammar(s));
+        Assert.Empty(checker.Check("We recieved it.", false));
+
+        var ready = Make().Checker;
+        Assert.Empty(ready.Check("  Fine.", false));
+        Assert.Equal("spacing", Assert.Single(ready.Check("  Fine.", true)).Rule);
+    }
+}
