@@ -6,9 +6,16 @@ namespace Lumina.Tests;
 /// <summary>Points the user folder at a fresh temp folder and builds the memory the way the Controller does.</summary>
 public static class Temp
 {
+    /// <summary>
+    /// The user folder goes to temp, and https calls (the Lumina service) to a closed loopback
+    /// port, so they fail at once as network errors.
+    /// </summary>
     [ModuleInitializer]
-    internal static void UserDirInTemp() =>
+    internal static void UserDirInTemp()
+    {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir());
+        Environment.SetEnvironmentVariable("HTTPS_PROXY", "http://127.0.0.1:9");
+    }
 
     public static string Dir()
     {
