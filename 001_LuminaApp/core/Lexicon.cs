@@ -119,7 +119,8 @@ public sealed class Lexicon(Store store, Settings s)
 
     /// <summary>
     /// The autocorrection of an unknown word, graded by Aggressiveness: careful takes one edit
-    /// and a clear winner, balanced the likeliest word one edit away, bold two edits away too.
+    /// and a clear winner, balanced the likeliest word one edit away (two for long words), bold
+    /// two edits away from five letters.
     /// Null when the word is known, protected or has no candidate.
     /// </summary>
     public string? Correct(string word)
@@ -127,7 +128,8 @@ public sealed class Lexicon(Store store, Settings s)
         if (word.Length < 2 || !word.All(c => char.IsLetter(c) || c == '\'') || IsKnown(word)
             || (s.MixedSafe && IsRomanized(word)) || (word.Length > 1 && word.All(char.IsUpper)))
             return null;
-        var cands = Suggest(word, 2, s.Aggressiveness == "aggressive" && word.Length >= 5 ? 2 : 1);
+        int edits = s.Aggressiveness switch { "aggressive" when word.Length >= 5 => 2, "balanced" when word.Length >= 7 => 2, _ => 1 };
+        var cands = Suggest(word, 2, edits);
         if (cands.Count == 0) return null;
         if (s.Aggressiveness == "conservative" && cands.Count > 1
             && words[cands[0].ToLowerInvariant()].Count < 10 * words[cands[1].ToLowerInvariant()].Count)

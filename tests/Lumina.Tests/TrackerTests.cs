@@ -48,6 +48,10 @@ public class TrackerTests
         Assert.Equal("keep", store.GetRule("teh")!.Source);
         Assert.Empty(Keys(t, "teh "));
         Assert.Equal((1, 1), (store.Stat("fixes"), store.Stat("undos")));
+
+        t.Reset();
+        Keys(t, "i recieve teh mesage tommorow ");
+        Assert.Equal("I receive teh message tomorrow ", t.Line);
     }
 
     [Fact]

@@ -8,8 +8,8 @@ namespace Lumina.App.Engine;
 /// <summary>
 /// The global keyboard and mouse hooks. Installed on the UI thread, whose dispatcher pumps their
 /// messages, so the tracker is only ever used from that thread. The hook callbacks stay thin:
-/// what a key does is the tracker's plain code; edits and events go out through <c>post</c>,
-/// after the hook has returned.
+/// what a key does is the tracker's plain code; edits are sent at once, and events go out
+/// through <c>post</c>, after the hook has returned.
 /// </summary>
 public sealed class KeyboardEngine
 {
@@ -248,17 +248,17 @@ public sealed class KeyboardEngine
 
         if (tracker.View is { } v)
         {
-            if (combo == accept) { Post(tracker.OnAccept()); return true; }
+            if (combo == accept) { Apply(tracker.OnAccept()); return true; }
             if (combo == next || combo == prev) { tracker.Move(combo == next ? 1 : -1); EmitView(); return true; }
             if (combo == dismiss) { tracker.Dismiss(); EmitView(); return true; }
             if (pickMods >= 0 && mods == pickMods && vk is >= '1' and <= '9' && vk - '1' < v.Items.Count)
             {
                 tracker.Select(vk - '1');
-                Post(tracker.OnAccept());
+                Apply(tracker.OnAccept());
                 return true;
             }
         }
-        return Post(Type(vk, scan, mods));
+        return Apply(Type(vk, scan, mods));
     }
 
     /// <summary>What a plain key does to the tracker.</summary>
@@ -277,11 +277,13 @@ public sealed class KeyboardEngine
         return tracker.Type(text[0]);
     }
 
-    /// <summary>Sends an edit the tracker made after the hook returns; true when there is one (the key is swallowed).</summary>
-    private bool Post(SpanEdit? edit)
+    /// <summary>
+    /// Sends an edit the tracker made at once, from inside the hook, so it lands before any key
+    /// typed after this one; true when there is one (the key is swallowed).
+    /// </summary>
+    private bool Apply(SpanEdit? edit)
     {
-        if (edit != null) post(() => Exec(edit));
-        else Flush();
+        Exec(edit);
         return edit != null;
     }
 
