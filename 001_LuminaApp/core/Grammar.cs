@@ -75,9 +75,9 @@ public sealed class StoreForGrammar(Store store)
         lock (store.Sync) return store.GIgnores.Contains((rule, "")) || store.GIgnores.Contains((rule, original));
     }
 
-    /// <summary>A word the user pinned, typed, or kept as typed.</summary>
+    /// <summary>A word the user pinned or kept as typed (learned words are known to the lexicon).</summary>
     public bool IsPersonal(string word) =>
-        store.WordInfo(word) is { Count: > 0 } or { Pinned: true } || store.GetRule(word.ToLowerInvariant())?.Source == "keep";
+        store.WordInfo(word).Pinned || store.GetRule(word.ToLowerInvariant())?.Source == "keep";
 }
 
 public sealed class SettingsForGrammar(Settings s)

@@ -76,6 +76,8 @@ public sealed class Lexicon(Store store, Settings s)
             {
                 var lw = w.ToLowerInvariant();
                 if (lw.Length <= low.Length || !lw.StartsWith(low, StringComparison.Ordinal)) continue;
+                // A word of the user's own is offered once it counts as known, so a typo typed once is not.
+                if (!score.ContainsKey(lw) && !e.Pinned && e.Count < s.LearnThreshold) continue;
                 var (form, sc) = score.GetValueOrDefault(lw, (w, 0));
                 score[lw] = (form, sc + e.Count * UserWeight + (e.Pinned ? UserWeight : 0));
             }

@@ -44,6 +44,7 @@ public class GrammarTests
     public void PinnedWordsMutedRulesAndSwitchedOffCategoriesAreLeftOut()
     {
         var (checker, s, store, _) = Make();
+        store.LearnWord("zorblat");
         Assert.Single(checker.Check("We use Zorblat daily.", false));
         store.PinWord("zorblat");
         Assert.Empty(checker.Check("We use Zorblat daily.", false));
