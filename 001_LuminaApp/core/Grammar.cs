@@ -127,7 +127,7 @@ public sealed class GrammarChecker(LexiconForGrammar lex, StoreForGrammar store,
             m => Contractions[m.Value.ToLowerInvariant()], "Add the apostrophe", "This contraction is missing its apostrophe.", ("I dont know.", "I don't know.")),
         new("capitalization", new(@"(?<![\w'’])i(?![\w'’-])", RegexOptions.CultureInvariant),
             _ => "I", "Capitalize “I”", "The word “I” is always written with a capital.", ("i think so.", "I think so.")),
-        new("capitalization", new(@"(?<=^\s*|[.!?]\s+)[a-z]\w*", RegexOptions.CultureInvariant),
+        new("capitalization", new(@"(?<=[.!?]\s+)[a-z]\w*", RegexOptions.CultureInvariant),
             m => char.ToUpperInvariant(m.Value[0]) + m.Value[1..], "Start with a capital", "A sentence starts with a capital letter.", ("the end.", "The end.")),
         new("spacing", new(@"(?<=\S) {2,}(?=\S)", Opt),
             _ => " ", "Extra space", "There is more than one space here.", ("two  spaces", "two spaces")),
@@ -145,8 +145,9 @@ public sealed class GrammarChecker(LexiconForGrammar lex, StoreForGrammar store,
 
     /// <summary>
     /// Issues in text order, none overlapping. <paramref name="checkTrailing"/> also checks the
-    /// spacing at the edges of the text (the gap after the sentence before, the end); a selection
-    /// leaves its edges alone.
+    /// edges of the text, where it is known to begin a sentence (a typed sentence after another):
+    /// its first capital and the spacing before and after it. A selection, or a line typed after
+    /// the caret moved, may start mid-sentence, so its edges are left alone.
     /// </summary>
     public List<Issue> Check(string text, bool checkTrailing)
     {
@@ -163,6 +164,9 @@ public sealed class GrammarChecker(LexiconForGrammar lex, StoreForGrammar store,
         if (checkTrailing && settings.CategoryOn("punctuation"))
             foreach (Match m in Regex.Matches(text, @"^ {2,}| {2,}$"))
                 found.Add(Make(text, m.Index, m.Value, " ", "spacing", "Extra space", "There is more than one space here.", ("", "")));
+        if (checkTrailing && settings.CategoryOn("grammar") && Regex.Match(text, @"(?<=^\s*)[a-z]\w*") is { Success: true } first)
+            found.Add(Make(text, first.Index, first.Value, char.ToUpperInvariant(first.Value[0]) + first.Value[1..], "capitalization",
+                "Start with a capital", "A sentence starts with a capital letter.", ("the end.", "The end.")));
         if (lex.Ready && settings.CategoryOn("spelling"))
             foreach (Match m in WordRe.Matches(text))
             {

@@ -56,7 +56,7 @@ public class GrammarTests
     }
 
     [Fact]
-    public void NoSpellingBeforeTheLexiconIsReady_AndTrailingSpaceOnlyWhenAsked()
+    public void NoSpellingBeforeTheLexiconIsReady_AndTheEdgesOnlyWhenAsked()
     {
         var s = new Settings();
         var store = new Store(Path.Combine(Temp.Dir(), "memory.json"));
@@ -64,7 +64,7 @@ public class GrammarTests
         Assert.Empty(checker.Check("We recieved it.", false));
 
         var ready = Make().Checker;
-        Assert.Empty(ready.Check("  Fine.", false));
-        Assert.Equal("spacing", Assert.Single(ready.Check("  Fine.", true)).Rule);
+        Assert.Empty(ready.Check("  fine.", false));
+        Assert.Equal(["spacing", "capitalization"], ready.Check("  fine.", true).Select(i => i.Rule));
     }
 }
