@@ -127,7 +127,7 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
         }
         if (s.FixStandaloneI && final is "i" or "i'm" or "i'll" or "i've" or "i'd")
             final = "I" + final[1..];
-        if (s.AutoCapitalize && first && char.IsLower(final[0]))
+        if (s.AutoCapitalize && first && final.Length > 0 && char.IsLower(final[0]))
             final = char.ToUpperInvariant(final[0]) + final[1..];
 
         if (erased is { } e && e.Start == start && s.LearnCorrections && !e.Text.Equals(final, StringComparison.OrdinalIgnoreCase)
@@ -289,7 +289,11 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
     {
         SetLine(Line + text);
         int end = Line.LastIndexOfAny(['.', '!', '?', '\n']);
-        if (end >= 0) SentStart = Math.Max(SentStart, end + 1);
+        if (end >= 0)
+        {
+            SentStart = Math.Max(SentStart, end + 1);
+            sentenceSeen = true;
+        }
         View = null;
         lastFix = null;
     }
