@@ -91,7 +91,8 @@ public sealed class SettingsForGrammar(Settings s)
 /// </summary>
 public sealed class GrammarChecker(LexiconForGrammar lex, StoreForGrammar store, SettingsForGrammar settings)
 {
-    private sealed record Pattern(string Rule, Regex Re, Func<Match, string> Fix, string Title, string Message, (string, string) Example);
+    /// <summary>A rule as a pattern. Edge patterns look at the text's start and end, checked only with checkTrailing.</summary>
+    private sealed record Pattern(string Rule, Regex Re, Func<Match, string> Fix, string Title, string Message, (string, string) Example, bool Edge = false);
 
     private const RegexOptions Opt = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
     private static readonly Dictionary<string, string> Contractions = new()
@@ -139,6 +140,10 @@ public sealed class GrammarChecker(LexiconForGrammar lex, StoreForGrammar store,
             _ => "?", "Missing question mark", "This sentence asks a question.", ("How are you.", "How are you?")),
         new("wordy", new(@"\b(?:" + string.Join('|', Wordy.Keys) + @")\b", Opt),
             m => Match(m.Value, Wordy[m.Value.ToLowerInvariant()]), "Say it shorter", "A shorter phrase says the same thing.", ("in order to win", "to win")),
+        new("spacing", new(@"^ {2,}| {2,}$", Opt),
+            _ => " ", "Extra space", "There is more than one space here.", ("", ""), Edge: true),
+        new("capitalization", new(@"(?<=^\s*)[a-z]\w*", RegexOptions.CultureInvariant),
+            m => char.ToUpperInvariant(m.Value[0]) + m.Value[1..], "Start with a capital", "A sentence starts with a capital letter.", ("the end.", "The end."), Edge: true),
     ];
 
     private static readonly Regex WordRe = new(@"[\p{L}][\p{L}'’]*", RegexOptions.CultureInvariant);
@@ -154,19 +159,13 @@ public sealed class GrammarChecker(LexiconForGrammar lex, StoreForGrammar store,
         var found = new List<Issue>();
         foreach (var p in Patterns)
         {
-            if (!settings.CategoryOn(GrammarInfo.Info[p.Rule].Category)) continue;
+            if ((p.Edge && !checkTrailing) || !settings.CategoryOn(GrammarInfo.Info[p.Rule].Category)) continue;
             foreach (Match m in p.Re.Matches(text))
             {
                 var repl = p.Rule is "capitalization" or "repeated_marks" or "spacing" ? p.Fix(m) : Match(m.Value, p.Fix(m));
                 if (repl != m.Value) found.Add(Make(text, m.Index, m.Value, repl, p.Rule, p.Title, p.Message, p.Example));
             }
         }
-        if (checkTrailing && settings.CategoryOn("punctuation"))
-            foreach (Match m in Regex.Matches(text, @"^ {2,}| {2,}$"))
-                found.Add(Make(text, m.Index, m.Value, " ", "spacing", "Extra space", "There is more than one space here.", ("", "")));
-        if (checkTrailing && settings.CategoryOn("grammar") && Regex.Match(text, @"(?<=^\s*)[a-z]\w*") is { Success: true } first)
-            found.Add(Make(text, first.Index, first.Value, char.ToUpperInvariant(first.Value[0]) + first.Value[1..], "capitalization",
-                "Start with a capital", "A sentence starts with a capital letter.", ("the end.", "The end.")));
         if (lex.Ready && settings.CategoryOn("spelling"))
             foreach (Match m in WordRe.Matches(text))
             {
