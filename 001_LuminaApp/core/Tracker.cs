@@ -81,7 +81,7 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
         }
         var word = Word;
         int start = Trimmed + Line.Length - word.Length;
-        var final = word.Length > 0 ? FinishWord(word, start) : word;
+        var (final, fixedWord) = word.Length > 0 ? FinishWord(word, start) : (word, false);
         var boundary = c.ToString();
         SetLine(Line[..^word.Length] + final + boundary);
         View = null;
@@ -99,13 +99,15 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
         return new SpanEdit(word.Length, final, boundary);
     }
 
-    private bool fixedWord, sentenceSeen;
+    private bool sentenceSeen;
     private readonly List<string> recent = [];
 
-    /// <summary>Learns a finished word and gives what it becomes: a rule, an autocorrection, a capital.</summary>
-    private string FinishWord(string word, int start)
+    /// <summary>
+    /// Learns a finished word and gives what it becomes (a rule, an autocorrection, a capital),
+    /// and whether a rule or an autocorrection changed it.
+    /// </summary>
+    private (string Final, bool Fixed) FinishWord(string word, int start)
     {
-        fixedWord = false;
         var low = word.ToLowerInvariant();
         // Capitals only where the tracker saw the sentence begin: after a reset the text before
         // the caret is unknown.
@@ -119,9 +121,9 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
         }
         else if (s.Autocorrect && rule?.Source != "keep" && lex.Ready.IsSet && lex.Correct(word) is { } fix)
             final = fix;
-        if (final != word)
+        bool fixedWord = final != word;
+        if (fixedWord)
         {
-            fixedWord = true;
             store.Inc("fixes");
             Raise("fix", new() { ["original"] = word, ["corrected"] = final });
         }
@@ -136,7 +138,7 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
         erased = null;
         lastWord = (start, final);
         foreach (var w in final.Split(' ', StringSplitOptions.RemoveEmptyEntries)) Learn(w);
-        return final;
+        return (final, fixedWord);
     }
 
     /// <summary>Counts the word and, when Learn is on, remembers it and its pair and triple (never numbers).</summary>
