@@ -100,7 +100,7 @@ public sealed class SignInWindow : Window
         Busy(false);
         if (req == null)
         {
-            Say(error + (account.LastFailureWasNetwork ? " You can try Lumina for a week while offline." : ""), Theme.Bad);
+            Fail(error);
             return;
         }
         Say($"Check your email and open the link. It shows the code {req.Code}.", Theme.Text);
@@ -130,8 +130,12 @@ public sealed class SignInWindow : Window
         var error = await account.SignInAsync(email.Text.Trim(), password.Password, create, news.IsChecked == true);
         Busy(false);
         if (error == null && account.MayRun) { Allow(); return; }
-        Say(error + (account.LastFailureWasNetwork ? " You can try Lumina for a week while offline." : ""), Theme.Bad);
+        Fail(error);
     }
+
+    /// <summary>Shows why a sign-in failed; when the service was out of reach, points at the grace week.</summary>
+    private void Fail(string? error) =>
+        Say(error + (account.LastFailureWasNetwork ? " You can try Lumina for a week while offline." : ""), Theme.Bad);
 
     private void Allow()
     {
