@@ -54,14 +54,8 @@ public sealed class LexiconForGrammar(Lexicon lex)
 {
     public bool Ready => lex.Ready.IsSet;
 
-    /// <summary>A list or known word, also with a contraction or possessive ending (they're, Anna's).</summary>
-    public bool IsWord(string word)
-    {
-        if (lex.IsKnown(word)) return true;
-        int ap = word.IndexOfAny(['\'', '’']);
-        return ap > 0 && word[(ap + 1)..].ToLowerInvariant() is "s" or "re" or "ll" or "ve" or "m" or "d" or "t"
-               && lex.IsKnown(word[..ap]);
-    }
+    /// <summary>A known word: the lexicon holds the one rule for inflections, contractions and possessives.</summary>
+    public bool IsWord(string word) => lex.IsKnown(word);
 
     public bool IsRomanized(string word) => lex.IsRomanized(word);
     public List<string> Suggest(string word, int max) => lex.Suggest(word, max);

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace Lumina.Core;
 
 /// <summary>
@@ -11,6 +13,8 @@ public sealed class Lexicon(Store store, Settings s)
     /// <summary>Lower-case word → (the list's own form, frequency).</summary>
     private Dictionary<string, (string Form, long Count)> words = [];
     private string[] sorted = [];
+    /// <summary>The lower-case list words by length.</summary>
+    private ILookup<int, string> byLength = Array.Empty<string>().ToLookup(w => w.Length);
     private HashSet<string> roman = [];
     private string romanKey = "";
 
@@ -28,6 +32,7 @@ public sealed class Lexicon(Store store, Settings s)
             }
             words = map;
             sorted = [.. map.Keys.Order(StringComparer.Ordinal)];
+            byLength = map.Keys.ToLookup(w => w.Length);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         finally
@@ -48,12 +53,45 @@ public sealed class Lexicon(Store store, Settings s)
 
     public bool InList(string word) => words.ContainsKey(word.ToLowerInvariant());
 
-    /// <summary>A word of the list, a pinned word, or one the user typed LearnThreshold times.</summary>
+    /// <summary>
+    /// A word of the list or a regular inflected form of one, a contraction or possessive of a
+    /// known word (they're, isn't, Anna's, students'), a pinned word, or one the user typed
+    /// LearnThreshold times.
+    /// </summary>
     public bool IsKnown(string word)
     {
-        if (InList(word)) return true;
+        if (InList(word) || IsInflected(word.ToLowerInvariant())) return true;
         var (count, pinned) = store.WordInfo(word);
-        return pinned || count >= s.LearnThreshold;
+        if (pinned || count >= s.LearnThreshold) return true;
+        int ap = word.LastIndexOfAny(['\'', '’']);
+        if (ap <= 0) return false;
+        var (stem, end) = (word[..ap], word[(ap + 1)..].ToLowerInvariant());
+        return (end is "" or "s" or "re" or "ll" or "ve" or "m" or "d" or "t" && IsKnown(stem))
+               || (end == "t" && stem.EndsWith('n') && IsKnown(stem[..^1]));
+    }
+
+    private static readonly string[] Endings = ["s", "es", "ies", "ed", "ied", "ing", "er", "est", "ly"];
+    /// <summary>One syllable that ends consonant, vowel, consonant: its last letter doubles (stop, stopped).</summary>
+    private static readonly Regex Cvc = new("^[^aeiou]*[aeiou][^aeiouwxy]$", RegexOptions.CultureInvariant);
+
+    /// <summary>
+    /// A list word with -s, -es, -ies, -ed, -d, -ied, -ing, -er, -est or -ly, with the doubled
+    /// consonant (stopped) and the dropped e (making); not where the rule wants the other form (stoped, makeing).
+    /// </summary>
+    private bool IsInflected(string w)
+    {
+        foreach (var end in Endings)
+        {
+            if (w.Length < end.Length + 2 || !w.EndsWith(end, StringComparison.Ordinal)) continue;
+            var stem = w[..^end.Length];
+            if (end is "ies" or "ied" ? words.ContainsKey(stem + "y")
+                : end is "s" or "es" or "ly" ? words.ContainsKey(stem) && !(end == "s" && stem.EndsWith('s'))
+                : words.ContainsKey(stem + "e")
+                  || (words.ContainsKey(stem) && !Cvc.IsMatch(stem) && (!stem.EndsWith('e') || stem.EndsWith("ee")))
+                  || (stem[^1] == stem[^2] && Cvc.IsMatch(stem[..^1]) && words.ContainsKey(stem[..^1])))
+                return true;
+        }
+        return false;
     }
 
     /// <summary>A word of one of the romanized languages the user turned on.</summary>
@@ -93,30 +131,56 @@ public sealed class Lexicon(Store store, Settings s)
     public List<string> Suggest(string word, int max, int maxEdits = 2)
     {
         var low = word.ToLowerInvariant();
-        var one = Edits(low).ToHashSet();
-        var found = Known(one);
+        var found = Near(low, 1);
         if (found.Count == 0 && maxEdits > 1 && low.Length > 3)
-            found = Known(one.SelectMany(Edits));
+            found = Near(low, 2);
         return [.. found.Take(max)];
     }
 
-    private List<string> Known(IEnumerable<string> cands) =>
-        [.. cands.Distinct().Where(c => words.ContainsKey(c) && !store.IsBlocked(c))
-            .OrderByDescending(c => words[c].Count).Select(c => words[c].Form)];
-
-    private static IEnumerable<string> Edits(string w)
+    /// <summary>The list words (never a blocked one) at most <paramref name="k"/> edits from <paramref name="w"/>, the most frequent first.</summary>
+    private List<string> Near(string w, int k)
     {
-        const string letters = "abcdefghijklmnopqrstuvwxyz'";
-        for (int i = 0; i <= w.Length; i++)
-        {
-            if (i < w.Length) yield return w.Remove(i, 1);
-            if (i < w.Length - 1) yield return w[..i] + w[i + 1] + w[i] + w[(i + 2)..];
-            foreach (var c in letters)
+        // An edit changes the count of at most one letter each way: words whose letters differ more are never near.
+        var have = new int[128];
+        foreach (var ch in w) have[ch & 127]++;
+        var near = new List<string>();
+        for (int n = w.Length - k; n <= w.Length + k; n++)
+            foreach (var c in byLength[n])
             {
-                if (i < w.Length && c != w[i]) yield return w[..i] + c + w[(i + 1)..];
-                yield return w.Insert(i, c.ToString());
+                int extra = 0;
+                foreach (var ch in c) if (--have[ch & 127] < 0) extra++;
+                foreach (var ch in c) have[ch & 127]++;
+                if (Math.Max(extra, w.Length - c.Length + extra) <= k && Within(w, c, k) && !store.IsBlocked(c)) near.Add(c);
             }
+        return [.. near.OrderByDescending(c => words[c].Count).ThenBy(c => c, StringComparer.Ordinal).Select(c => words[c].Form)];
+    }
+
+    /// <summary>
+    /// Whether <paramref name="a"/> and <paramref name="b"/> are at most <paramref name="k"/>
+    /// edits apart: a letter left out, added or changed, or two side by side swapped.
+    /// </summary>
+    private static bool Within(string a, string b, int k)
+    {
+        Span<int> before = stackalloc int[b.Length + 1], prev = stackalloc int[b.Length + 1], cur = stackalloc int[b.Length + 1];
+        for (int j = 0; j <= b.Length; j++) prev[j] = j;
+        for (int i = 1; i <= a.Length; i++)
+        {
+            cur[0] = i;
+            int least = i;
+            for (int j = 1; j <= b.Length; j++)
+            {
+                int d = Math.Min(Math.Min(prev[j], cur[j - 1]) + 1, prev[j - 1] + (a[i - 1] == b[j - 1] ? 0 : 1));
+                if (i > 1 && j > 1 && a[i - 1] == b[j - 2] && a[i - 2] == b[j - 1]) d = Math.Min(d, before[j - 2] + 1);
+                cur[j] = d;
+                least = Math.Min(least, d);
+            }
+            if (least > k) return false;
+            var done = before;
+            before = prev;
+            prev = cur;
+            cur = done;
         }
+        return prev[b.Length] <= k;
     }
 
     /// <summary>

@@ -106,6 +106,17 @@ public class DataTests
     }
 
     [Fact]
+    public void InflectionsContractionsAndPossessivesOfKnownWordsAreKnown_MisformedOnesAreCorrected()
+    {
+        var (_, store, lex) = Temp.Core();
+        store.PinWord("zorblat");
+        foreach (var w in (string[])["laptops", "zoomed", "curried", "jotting", "grimmest", "hyping", "don’t", "students'", "zorblat's"])
+            Assert.True(lex.IsKnown(w), w);
+        Assert.Equal(["stopped", "making"], new[] { "stoped", "makeing" }.Select(lex.Correct));
+        Assert.False(lex.IsKnown("wass"));
+    }
+
+    [Fact]
     public void PyIsLowerFollowsPython()
     {
         Assert.True(Py.IsLower("e-mail"));

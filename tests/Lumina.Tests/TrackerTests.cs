@@ -55,6 +55,16 @@ public class TrackerTests
     }
 
     [Fact]
+    public void ContractionsPluralsAndPastTensesComeOutAsTyped_ButTheStandaloneI()
+    {
+        var (t, _, _) = Make();
+        Keys(t, "It's fine, we're done, they're here and i'm sure i'll go. let's, that's, we've, she'd. ");
+        Keys(t, "She emailed the students' laptops and texted Anna, it isn't working. ");
+        Assert.Equal("It's fine, we're done, they're here and I'm sure I'll go. Let's, that's, we've, she'd. "
+                     + "She emailed the students' laptops and texted Anna, it isn't working. ", t.Line);
+    }
+
+    [Fact]
     public void AShortcutExpands()
     {
         var (t, store, _) = Make();
