@@ -75,20 +75,26 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
         lastFix = null;
         if (IsWordChar(c))
         {
+            // Right after . ! or ? the word goes on (google.com, e.g.): no sentence ended there.
+            if (SentStart == Line.Length && Line.Length > 0 && Ends.Contains(Line[^1])) SentStart = Math.Max(0, sentBefore - Trimmed);
             SetLine(Line + c);
             ShowCompletions();
             return null;
         }
         var word = Word;
         int start = Trimmed + Line.Length - word.Length;
+        // One letter typed right after a full stop (e.g., U.S.): the full stop after it is the abbreviation's.
+        bool abbreviation = c == '.' && word.Length == 1 && start - Trimmed > 0 && Line[start - Trimmed - 1] == '.';
         var (final, fixedWord) = word.Length > 0 ? FinishWord(word, start) : (word, false);
         var boundary = c.ToString();
         SetLine(Line[..^word.Length] + final + boundary);
-        View = null;
-        if (c is '\n' || Ends.Contains(c))
+        // A grammar fix offered at a sentence end stays offered over the spaces typed after it.
+        if (c != ' ' || View?.Mode != "fix") View = null;
+        if (c is '\n' || (Ends.Contains(c) && !abbreviation))
         {
             if (c != '\n')
                 Raise("sentence_end", new() { ["text"] = Line[SentStart..], ["offset"] = Trimmed + SentStart, ["seq"] = Seq });
+            sentBefore = Trimmed + SentStart;
             SentStart = Line.Length;
             sentenceSeen = true;
             recent.Clear();
@@ -100,6 +106,8 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
     }
 
     private bool sentenceSeen;
+    /// <summary>Where the sentence began before the last end mark (absolute).</summary>
+    private int sentBefore;
     private readonly List<string> recent = [];
 
     /// <summary>
@@ -157,7 +165,10 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
         if (recent.Count >= 3) store.LearnNgram(recent[^3..]);
     }
 
-    /// <summary>Backspace (Ctrl: the whole word). Right after a fix it undoes the fix instead.</summary>
+    /// <summary>
+    /// Backspace (Ctrl: the spaces and the word before the caret, as editors do; the line is
+    /// forgotten where the editor's choice is not known). Right after a fix it undoes the fix instead.
+    /// </summary>
     public SpanEdit? Backspace(bool ctrl = false)
     {
         if (lastFix is { } f && s.BackspaceUndo && Trimmed + Line.Length == f.Start + f.Corrected.Length + f.Boundary.Length)
@@ -172,8 +183,18 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
         }
         lastFix = null;
         if (Line.Length == 0) return null;
-        int cut = ctrl && Word.Length > 0 ? Word.Length : 1;
-        SetLine(Line[..^cut]);
+        int keep = Line.Length - 1;
+        if (ctrl)
+        {
+            var rest = Line.TrimEnd(' ');
+            for (keep = rest.Length; keep > 0 && IsWordChar(rest[keep - 1]); keep--) { }
+            if (keep == rest.Length && keep > 0)
+            {
+                Reset();
+                return null;
+            }
+        }
+        SetLine(Line[..keep]);
         if (lastWord is { } w && Trimmed + Line.Length <= w.Start)
         {
             erased = w;
@@ -198,6 +219,7 @@ public sealed class Tracker(Settings s, Store store, Lexicon lex)
 
     private void ShowNext(string word)
     {
+        if (!s.Suggestions) return;
         if (s.PhraseMemory && lex.Phrase(word) is { } phrase) View = new View("phrase", [phrase], 0, "", null);
         else if (s.NextWord && recent.Count > 0 && lex.Next(recent, s.MaxCandidates) is { Count: > 0 } next)
             View = new View("next", next, 0, "", null);

@@ -65,6 +65,53 @@ public class TrackerTests
     }
 
     [Fact]
+    public void AWordRightAfterAFullStopGoesOn_ItNeitherTakesACapitalNorStartsTheSentence()
+    {
+        var (t, _, _) = Make();
+        Keys(t, "\nsee e.g. the site google.com or mail bob@example.com now. ");
+        Assert.Equal("\nSee e.g. the site google.com or mail bob@example.com now. ", t.Line);
+        Assert.Equal("See e.g. the site google.com or mail bob@example.com now.", t.TakeEvents().Last(e => e.Kind == "sentence_end").Data["text"]);
+    }
+
+    [Fact]
+    public void CtrlBackspaceTakesTheSpacesAndTheWordBefore_AfterPunctuationTheLineIsForgotten()
+    {
+        var (t, _, _) = Make();
+        Keys(t, "I went to ");
+        t.Backspace(ctrl: true);
+        Keys(t, "dya ");
+        Assert.Equal("I went day ", t.Line);
+        Keys(t, "Hello, ");
+        t.Backspace(ctrl: true);
+        Assert.Equal("", t.Line);
+    }
+
+    [Fact]
+    public void AFixOfferedAtASentenceEndStaysOverTheSpaces_AndTabTakesItAtItsPlace()
+    {
+        var (t, store, s) = Make();
+        var checker = new GrammarChecker(new LexiconForGrammar(new Lexicon(store, s)), new StoreForGrammar(store), new SettingsForGrammar(s));
+        Keys(t, "She dont like it.");
+        var end = t.TakeEvents().Single(e => e.Kind == "sentence_end").Data;
+        var issue = checker.Check((string)end["text"]!, false)[0];
+        Assert.True(t.SetFixSuggestion((int)end["offset"]! + issue.Start, issue.Original, issue.Replacement, "#FF6B7A", (int)end["seq"]!));
+        Keys(t, "  ");
+        Assert.Equal(new SpanEdit(15, "doesn't", " like it.  "), t.OnAccept());
+        Assert.Equal("She doesn't like it.  ", t.Line);
+    }
+
+    [Fact]
+    public void NextWordsFollowTheSuggestionsSetting()
+    {
+        foreach (var on in new[] { true, false })
+        {
+            var (t, _, _) = Make(s => s.Suggestions = on);
+            Keys(t, "thanks for thanks ");
+            Assert.Equal(on, t.View?.Mode == "next");
+        }
+    }
+
+    [Fact]
     public void AShortcutExpands()
     {
         var (t, store, _) = Make();

@@ -211,7 +211,7 @@ public sealed class KeyboardEngine
             return vk == 0x1B || vk == voice.Vk;
         }
         if ((mods, vk) == pause) { post(() => Hotkey?.Invoke("pause")); return true; }
-        if (Paused) return false;
+        if (Paused) return Untracked();
         if (IsModifier(vk))
         {
             if (vk is 0x10 or 0xA0 or 0xA1) uia.ExpireFocus();
@@ -226,14 +226,10 @@ public sealed class KeyboardEngine
             post(() => WindowChanged?.Invoke());
             EmitView();
         }
-        if (!c.Allowed) return false;
+        if (!c.Allowed) return Untracked();
         var pw = ctx.PasswordState();
         if (pw == "unknown") uia.RequestFocus();
-        if (pw == "yes")
-        {
-            if (tracker.Line.Length > 0 || tracker.View != null) { tracker.Reset(); EmitView(); }
-            return false;
-        }
+        if (pw == "yes") return Untracked();
 
         var combo = (mods, vk);
         foreach (var (key, name) in new[] { (grammar, "grammar"), (rewrite, "rewrite"), (summarize, "summarize") })
@@ -244,7 +240,7 @@ public sealed class KeyboardEngine
             post(() => Voice?.Invoke("start"));
             return true;
         }
-        if (!s.Enabled) return false;
+        if (!s.Enabled) return Untracked();
 
         if (tracker.View is { } v)
         {
@@ -259,6 +255,13 @@ public sealed class KeyboardEngine
             }
         }
         return Apply(Type(vk, scan, mods));
+    }
+
+    /// <summary>A key that passes without the tracker: it forgets the line, which no longer matches the text.</summary>
+    private bool Untracked()
+    {
+        if (tracker.Line.Length > 0 || tracker.View != null) { tracker.Reset(); EmitView(); }
+        return false;
     }
 
     /// <summary>What a plain key does to the tracker.</summary>
