@@ -72,8 +72,9 @@ public sealed class AiClient(Settings s, Func<string?> token)
             body["max_tokens"] = 16;
             body["stop"] = new JsonArray("\n");
         }
-        using var req = new HttpRequestMessage(HttpMethod.Post, s.LlmEndpoint.TrimEnd('/') + "/chat/completions")
-        { Content = JsonContent.Create(body) };
+        if (!Uri.TryCreate(s.LlmEndpoint.TrimEnd('/') + "/chat/completions", UriKind.Absolute, out var url) || url.Scheme is not ("http" or "https"))
+            return AiResult.Fail($"Couldn't connect: “{s.LlmEndpoint}” is not an http:// or https:// address.");
+        using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = JsonContent.Create(body) };
         if (s.LlmApiKey.Length > 0) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", s.LlmApiKey);
         var (j, error) = await SendAsync(req, ct);
         if (j == null) return AiResult.Fail(error);

@@ -42,10 +42,15 @@ public class AiTests
         Assert.Contains("stub replied", message);
     }
 
-    [Fact]
-    public async Task TestFailsWithAReasonOnAClosedPort_AndNothingThrows()
+    [Theory]
+    [InlineData("")]
+    [InlineData("localhost:11434/v1")]
+    [InlineData("http://local host:11434/v1")]
+    public async Task TestFailsWithAReasonOnAClosedPortOrAnEndpointThatIsNoAddress_AndNothingThrows(string endpoint)
     {
-        var ai = new AiClient(Local(FreePort()), () => null);
+        var s = Local(FreePort());
+        if (endpoint.Length > 0) s.LlmEndpoint = endpoint;
+        var ai = new AiClient(s, () => null);
         var (ok, message) = await ai.TestAsync();
         Assert.False(ok);
         Assert.StartsWith("Couldn't connect", message);

@@ -31,6 +31,7 @@ public class GameTests
         var cfg = new GameConfig(GameMode.Time, 15, false, false);
         var rng = new Random(1);
         var s = new TypingSession(cfg, WordSource.Generate(cfg, rng, null), n => WordSource.Generate(cfg, rng, null, n));
+        s.Type(' ', 5);
         Assert.Equal(15, s.Clock(100));
         for (int i = 0; i < 100; i++)
         {

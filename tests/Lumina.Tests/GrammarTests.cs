@@ -29,6 +29,16 @@ public class GrammarTests
     }
 
     [Fact]
+    public void ASecondTypedSentenceThatAsksGetsItsQuestionMark()
+    {
+        var (checker, s, store, lex) = Make();
+        var t = new Tracker(s, store, lex);
+        foreach (var c in "Hi there. how are you doing today.") t.Type(c);
+        var end = t.TakeEvents().Last(e => e.Kind == "sentence_end").Data;
+        Assert.Contains(checker.Check((string)end["text"]!, (int)end["offset"]! > 0), i => i.Rule == "question_mark");
+    }
+
+    [Fact]
     public void IssuesComeInTextOrder_AndAnAppliedFixIsNotReportedAgain()
     {
         var (checker, _, _, _) = Make();

@@ -60,12 +60,12 @@ public sealed class TypingSession(GameConfig config, List<string> words, Func<in
     public void Type(char c, double now)
     {
         if (Finished || (Timed && start is { } t0 && now >= t0 + Config.Amount)) return;
+        // A space on an empty word is ignored, the clock included.
+        if (c == ' ' && Typed[Current].Length == 0) return;
         start ??= now;
         var word = Words[Current];
         if (c == ' ')
         {
-            // A space on an empty word is ignored.
-            if (Typed[Current].Length == 0) return;
             keys++;
             bool right = Typed[Current] == word;
             if (right) { correctKeys++; correctChars += word.Length + 1; }

@@ -214,10 +214,10 @@ public static class Win32
         if (inputs.Count > 0) SendInput((uint)inputs.Count, [.. inputs], Marshal.SizeOf<INPUT>());
     }
 
-    private static void Tap(List<INPUT> list, ushort vk)
+    private static void Tap(List<INPUT> list, ushort vk, uint flags = 0)
     {
-        list.Add(Key(vk, 0, 0));
-        list.Add(Key(vk, 0, 2));
+        list.Add(Key(vk, 0, flags));
+        list.Add(Key(vk, 0, flags | 2));
     }
 
     /// <summary>Erases <paramref name="backspaces"/> characters, then types text and trailing (\n as Enter).</summary>
@@ -249,7 +249,8 @@ public static class Win32
     {
         var list = new List<INPUT>();
         if (select) list.Add(Key(0x10, 0, 0));
-        for (int i = 0; i < n; i++) Tap(list, 0x25);
+        // KEYEVENTF_EXTENDEDKEY: the arrow key, which Shift selects with, not the keypad's 4.
+        for (int i = 0; i < n; i++) Tap(list, 0x25, 1);
         if (select) list.Add(Key(0x10, 0, 2));
         Send(list);
     }

@@ -86,8 +86,9 @@ public sealed class SignInWindow : Window
     }
 
     /// <summary>The grace can be started once; after it has run out only signing in is left.</summary>
-    private void ShowGrace() =>
-        grace.Visibility = account.GraceUsed && !account.MayRun ? Visibility.Collapsed : Visibility.Visible;
+    private bool GraceLeft => !account.GraceUsed || account.MayRun;
+
+    private void ShowGrace() => grace.Visibility = GraceLeft ? Visibility.Visible : Visibility.Collapsed;
 
     private void Busy(bool on) => sendLink.IsEnabled = signIn.IsEnabled = create.IsEnabled = !on;
 
@@ -133,9 +134,9 @@ public sealed class SignInWindow : Window
         Fail(error);
     }
 
-    /// <summary>Shows why a sign-in failed; when the service was out of reach, points at the grace week.</summary>
+    /// <summary>Shows why a sign-in failed; when the service was out of reach, points at the grace week while it is left.</summary>
     private void Fail(string? error) =>
-        Say(error + (account.LastFailureWasNetwork ? " You can try Lumina for a week while offline." : ""), Theme.Bad);
+        Say(error + (account.LastFailureWasNetwork && GraceLeft ? " You can try Lumina for a week while offline." : ""), Theme.Bad);
 
     private void Allow()
     {
