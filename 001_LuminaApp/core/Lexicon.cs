@@ -76,7 +76,7 @@ public sealed class Lexicon(Store store, Settings s)
 
     /// <summary>
     /// A list word with -s, -es, -ies, -ed, -d, -ied, -ing, -er, -est or -ly, with the doubled
-    /// consonant (stopped) and the dropped e (making); not where the rule wants the other form (stoped, makeing).
+    /// consonant (stopped) and the dropped e (making); not where the rule wants the other form (stoped, makeing, flys).
     /// </summary>
     private bool IsInflected(string w)
     {
@@ -84,6 +84,7 @@ public sealed class Lexicon(Store store, Settings s)
         {
             if (w.Length < end.Length + 2 || !w.EndsWith(end, StringComparison.Ordinal)) continue;
             var stem = w[..^end.Length];
+            if (end != "ing" && stem[^1] == 'y' && !"aeiou".Contains(stem[^2])) continue;   // flies, not flys
             if (end is "ies" or "ied" ? words.ContainsKey(stem + "y")
                 : end is "s" or "es" or "ly" ? words.ContainsKey(stem) && !(end == "s" && stem.EndsWith('s'))
                 : words.ContainsKey(stem + "e")

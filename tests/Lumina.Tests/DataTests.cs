@@ -113,7 +113,7 @@ public class DataTests
         foreach (var w in (string[])["laptops", "zoomed", "curried", "jotting", "grimmest", "hyping", "don’t", "students'", "zorblat's"])
             Assert.True(lex.IsKnown(w), w);
         Assert.Equal(["stopped", "making"], new[] { "stoped", "makeing" }.Select(lex.Correct));
-        Assert.False(lex.IsKnown("wass"));
+        Assert.False(lex.IsKnown("wass") || lex.IsKnown("flys"));
     }
 
     [Fact]
