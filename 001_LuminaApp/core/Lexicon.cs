@@ -71,12 +71,14 @@ public sealed class Lexicon(Store store, Settings s)
     }
 
     private static readonly string[] Endings = ["s", "es", "ies", "ed", "ied", "ing", "er", "est", "ly"];
+    private static readonly string[] Verbal = ["ed", "ing", "er", "est"];
     /// <summary>One syllable that ends consonant, vowel, consonant: its last letter doubles (stop, stopped).</summary>
     private static readonly Regex Cvc = new("^[^aeiou]*[aeiou][^aeiouwxy]$", RegexOptions.CultureInvariant);
 
     /// <summary>
     /// A list word with -s, -es, -ies, -ed, -d, -ied, -ing, -er, -est or -ly, with the doubled
-    /// consonant (stopped) and the dropped e (making); not where the rule wants the other form (stoped, makeing, flys).
+    /// consonant (stopped) and the dropped e (making); not where the rule wants the other form (stoped, makeing, flys),
+    /// nor where the list spells the ending the other way and holds no other ending of this stem.
     /// </summary>
     private bool IsInflected(string w)
     {
@@ -87,9 +89,13 @@ public sealed class Lexicon(Store store, Settings s)
             if (end != "ing" && stem[^1] == 'y' && !"aeiou".Contains(stem[^2])) continue;   // flies, not flys
             if (end is "ies" or "ied" ? words.ContainsKey(stem + "y")
                 : end is "s" or "es" or "ly" ? words.ContainsKey(stem) && !(end == "s" && stem.EndsWith('s'))
-                : words.ContainsKey(stem + "e")
-                  || (words.ContainsKey(stem) && !Cvc.IsMatch(stem) && (!stem.EndsWith('e') || stem.EndsWith("ee")))
-                  || (stem[^1] == stem[^2] && Cvc.IsMatch(stem[..^1]) && words.ContainsKey(stem[..^1])))
+                  && !(end == "ly" && stem.EndsWith('e') && words.ContainsKey(stem[..^1] + end))   // truly, not truely
+                : (words.ContainsKey(stem + "e")
+                   || (words.ContainsKey(stem) && !Cvc.IsMatch(stem) && (!stem.EndsWith('e') || stem.EndsWith("ee")))
+                   || (stem[^1] == stem[^2] && Cvc.IsMatch(stem[..^1]) && words.ContainsKey(stem[..^1])))
+                  // occurred and coming, not occured and comming; coped stands beside copped, as the list holds coping.
+                  && (!words.ContainsKey(stem[^1] == stem[^2] ? stem[..^1] + end : stem + stem[^1] + end)
+                      || Verbal.Any(e => e != end && words.ContainsKey(stem + e))))
                 return true;
         }
         return false;

@@ -110,9 +110,9 @@ public class DataTests
     {
         var (_, store, lex) = Temp.Core();
         store.PinWord("zorblat");
-        foreach (var w in (string[])["laptops", "zoomed", "curried", "jotting", "grimmest", "hyping", "don’t", "students'", "zorblat's"])
+        foreach (var w in (string[])["laptops", "zoomed", "curried", "jotting", "grimmest", "hyping", "coped", "don’t", "students'", "zorblat's"])
             Assert.True(lex.IsKnown(w), w);
-        Assert.Equal(["stopped", "making"], new[] { "stoped", "makeing" }.Select(lex.Correct));
+        Assert.Equal(["stopped", "making", "occurred", "coming", "truly"], new[] { "stoped", "makeing", "occured", "comming", "truely" }.Select(lex.Correct));
         Assert.False(lex.IsKnown("wass") || lex.IsKnown("flys"));
     }
 

@@ -45,6 +45,7 @@ public class GrammarTests
         var text = "Their going home. she dont know.";
         var issues = checker.Check(text, false);
         Assert.Equal(["Their", "she", "dont"], issues.Select(i => i.Original));
+        Assert.Empty(checker.Check("Bring a snack, e.g. an apple. The U.S. team won.", true));
         var first = issues[0];
         text = text[..first.Start] + first.Replacement + text[first.End..];
         Assert.DoesNotContain(checker.Check(text, false), i => i.Rule == first.Rule);
