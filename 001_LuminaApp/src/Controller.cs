@@ -533,15 +533,13 @@ public sealed class Controller
             // The pre-copy clipboard is recorded whether or not anything was copied. The grammar
             // hotkey hands it to the selection session as its backup.
             aiClipBackup = old;
+            // Any copy, even of whitespace alone, overwrote the clipboard, so the old text goes back.
+            // An empty old clipboard is not written back, so the copied selection stays on the
+            // clipboard in that case.
+            if (seqA != seq0 && old.Length > 0) SafeSetClipboard(old);
             // A copy that leaves the sequence number unchanged, or yields only whitespace, counts
             // as no selection and reports null.
-            if (seqA != seq0 && copied.Trim().Length > 0)
-            {
-                // An empty old clipboard is not written back, so the copied selection stays on the
-                // clipboard in that case.
-                if (old.Length > 0) SafeSetClipboard(old);
-                done(copied);
-            }
+            if (seqA != seq0 && copied.Trim().Length > 0) done(copied);
             else done(null);
         });
     }

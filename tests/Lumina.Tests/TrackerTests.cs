@@ -166,4 +166,11 @@ public class TrackerTests
         Assert.Equal(0, KeyboardEngine.ParseHotkey("ctrl+banana").Vk);
         Assert.Equal(0, KeyboardEngine.ParseHotkey("").Vk);
     }
+
+    [Fact]
+    public void WithoutUiAutomationTheFieldIsUnknown_NotSafe()
+    {
+        var ctx = new ContextTracker(new Settings(), null!);
+        Assert.Equal("unknown", ctx.PasswordState());
+    }
 }

@@ -156,9 +156,9 @@ public sealed class ContextTracker
     /// <summary>"yes" | "no" | "unknown" — whether the focused field is sensitive.</summary>
     public string PasswordState()
     {
-        // Without UI Automation the field is always reported as not sensitive.
+        // Without UI Automation nothing is known about the field.
         if (uia is null || !uia.Available)
-            return "no";
+            return "unknown";
         var focus = uia.Focus;
         var age = DateTime.UtcNow - focus.Ts;
         // A sensitive or short field result stays in force for up to 60 s after the focus reading.

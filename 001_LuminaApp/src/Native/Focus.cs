@@ -15,7 +15,7 @@ public sealed partial class UiaWorker
     private readonly System.Collections.Concurrent.BlockingCollection<(string job, nint hwnd)> q = new();
     private readonly object cv = new();
     private int focusGen;                 // bumped each time a focus result lands
-    private bool pendingFocus;
+    private int pendingFocus;             // focus reads queued and not finished, at most two
     private bool pendingCaret;
     private System.Threading.Thread? thread;
 
@@ -37,18 +37,20 @@ public sealed partial class UiaWorker
         thread.Start();
     }
 
-    /// <summary>Queue one automation read if none is pending, and return the focus generation
-    /// a waiter must reach to see a result newer than this call.</summary>
+    /// <summary>Queue an automation read unless one is waiting behind a running one, and return
+    /// the focus generation a waiter must reach to see a result newer than this call.</summary>
     public int RequestFocus()
     {
         lock (cv)
         {
-            if (!pendingFocus)
+            // A single pending read may already be running, taken before this call, so a second
+            // one is queued behind it.
+            if (pendingFocus < 2)
             {
-                pendingFocus = true;
+                pendingFocus++;
                 q.Add(("focus", 0));
             }
-            return focusGen + 1;
+            return focusGen + pendingFocus;
         }
     }
 
@@ -120,7 +122,7 @@ public sealed partial class UiaWorker
             focusGen++;
             info.Gen = focusGen;
             Focus = info;
-            pendingFocus = false;
+            pendingFocus--;
             System.Threading.Monitor.PulseAll(cv);
         }
     }

@@ -26,6 +26,7 @@ public static class Win32
     [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int vk);
     [DllImport("user32.dll")] public static extern bool GetCursorPos(out POINT pt);
     [DllImport("user32.dll")] public static extern bool SetLayeredWindowAttributes(nint h, uint key, byte alpha, uint flags);
+    [DllImport("user32.dll")] public static extern bool DestroyIcon(nint hIcon);
     [DllImport("kernel32.dll", SetLastError = true)] public static extern nint CreateMutex(nint attr, bool owner, string name);
 
     public const int WH_KEYBOARD_LL = 13;

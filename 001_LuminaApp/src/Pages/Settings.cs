@@ -140,7 +140,7 @@ public sealed class SpeedChart : FrameworkElement
             dc.DrawText(
                 ft,
                 new Point(
-                    Math.Clamp(X(t) - ft.Width / 2, 34, w - ft.Width),
+                    Math.Clamp(X(t) - ft.Width / 2, 34, Math.Max(34, w - ft.Width)),
                     h - 22 + 6));
         }
 

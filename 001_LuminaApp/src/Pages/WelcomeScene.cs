@@ -91,11 +91,14 @@ internal sealed class WelcomeScene : Scene
 
     protected override async Task Loop(CancellationToken ct)
     {
-        // Resets fades from the previous pass; the star outline and sparkles are re-animated below
-        // instead, so they need no reset.
+        // Resets fades from the previous pass, dropping the animations that still hold their end
+        // values; the star outline and sparkles are re-animated below instead, so they need no
+        // reset.
+        square.BeginAnimation(UIElement.OpacityProperty, null);
+        starFill.BeginAnimation(UIElement.OpacityProperty, null);
         square.Opacity = 0;
         starFill.Opacity = 0;
-        foreach (Border b in chips.Children) b.Opacity = 0;
+        foreach (Border b in chips.Children) { b.BeginAnimation(UIElement.OpacityProperty, null); b.Opacity = 0; }
 
         // squircle pops in
         var sqScale = new ScaleTransform(0.7, 0.7, 50, 50);

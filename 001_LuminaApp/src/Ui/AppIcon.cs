@@ -54,8 +54,13 @@ public static class AppIcon
         enc.Save(ms);
         ms.Position = 0;
         using var bmp = new System.Drawing.Bitmap(ms);
-        // The icon wraps an HICON from GetHicon that disposing the Bitmap does not release.
-        return System.Drawing.Icon.FromHandle(bmp.GetHicon());
+        // An icon made from GetHicon's handle does not own it, so an owned copy is returned and
+        // the handle destroyed.
+        nint hicon = bmp.GetHicon();
+        using var shared = System.Drawing.Icon.FromHandle(hicon);
+        var icon = (System.Drawing.Icon)shared.Clone();
+        Lumina.App.Native.Win32.DestroyIcon(hicon);
+        return icon;
     }
 
     private static Color Lighten(Color c, double f) =>

@@ -148,7 +148,8 @@ public class GlassPopup : Window
         int height = (int)(ActualHeight * dpi.DpiScaleY);
         int centerX = (anchor.Left + anchor.Right) / 2;
         var work = Win32.MonitorWorkArea(centerX, (anchor.Top + anchor.Bottom) / 2);
-        int x = (align == "left" ? anchor.Left : centerX - width / 2) - margin;
+        // The width holds both margins, so centring it already centres the visible glass.
+        int x = align == "left" ? anchor.Left - margin : centerX - width / 2;
         gap = (int)(gap * dpi.DpiScaleY);
         int y = prefer == "below" ? anchor.Bottom + gap - margin : anchor.Top - height - gap + margin;
         // Flipped if it overflows the bottom, then flipped back if that overflows the top; the

@@ -171,6 +171,9 @@ public sealed class SettingsWindow : Window
                     Margin = new Thickness(idx == 0 ? 6 : 0, 0, 13, 0),
                     Child = g, Cursor = System.Windows.Input.Cursors.Hand,
                 };
+                // The press is handled here, so the sidebar does not start a window drag that
+                // would swallow the release.
+                dot.MouseLeftButtonDown += (_, e) => e.Handled = true;
                 dot.MouseLeftButtonUp += (_, _) =>
                 {
                     var a = idx == 0 ? CloseClicked : idx == 1 ? MinClicked : MaxClicked;

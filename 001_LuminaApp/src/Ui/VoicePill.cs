@@ -68,6 +68,7 @@ public sealed class VoicePill : GlassPopup
         dot.Fill = Theme.Brush("#FF453A");
         wave.Visibility = Visibility.Visible;
         timer.Text = "0:00";
+        hint.Margin = new Thickness(12, 0, 0, 0);
         hint.Text = releaseHint;
     }
 
@@ -78,7 +79,7 @@ public sealed class VoicePill : GlassPopup
         dot.Fill = (Brush)System.Windows.Application.Current.Resources["AccentBrush"];
         wave.Visibility = Visibility.Collapsed;
         timer.Text = "";
-        // The margin is never restored, so the hint stays flush after the first Transcribing call.
+        // With the waveform gone the hint sits flush; Listening puts its gap back.
         hint.Margin = new Thickness(0);
         hint.Text = "Transcribing…";
     }

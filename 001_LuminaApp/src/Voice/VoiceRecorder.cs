@@ -20,7 +20,8 @@ public sealed class VoiceRecorder : IDisposable
     /// Created per Start and disposed in Stop; null whenever no recording is running.
     /// </summary>
     private WaveInEvent? wave;
-    private MemoryStream? pcm;
+    private MemoryStream? pcm;              // guarded by gate: written on the capture thread
+    private readonly object gate = new();
     private DateTime started;
 
     public bool Recording { get; private set; }
@@ -70,8 +71,11 @@ public sealed class VoiceRecorder : IDisposable
         // The handler checks pcm because a buffer can still arrive after Stop has nulled it.
         wave.DataAvailable += (_, e) =>
         {
-            if (pcm is null) return;
-            pcm.Write(e.Buffer, 0, e.BytesRecorded);
+            lock (gate)
+            {
+                if (pcm is null) return;
+                pcm.Write(e.Buffer, 0, e.BytesRecorded);
+            }
             // Peak of this buffer drives the on-screen waveform.
             float peak = 0f;
             // Two bytes per 16-bit sample; the i + 1 bound skips a stray odd byte. A sample of
@@ -86,7 +90,8 @@ public sealed class VoiceRecorder : IDisposable
         // Set before StartRecording so the first buffer never sees an unset start time.
         started = DateTime.UtcNow;
         Recording = true;
-        wave.StartRecording();
+        // A device that is missing or busy leaves nothing running, so a later Start can try again.
+        try { wave.StartRecording(); } catch { Stop(keep: false); throw; }
     }
 
     /// <summary>Stop and hand back the captured audio as WAV bytes (null if nothing usable was recorded).</summary>
@@ -100,8 +105,9 @@ public sealed class VoiceRecorder : IDisposable
         wave?.StopRecording();
         wave?.Dispose();
         wave = null;
-        var data = pcm?.ToArray();
-        pcm = null;
+        byte[]? data;
+        // A buffer still being handled lands before the copy; any later one is dropped.
+        lock (gate) { data = pcm?.ToArray(); pcm = null; }
         // Clips under 400 ms count as accidental taps and yield null, as does discarding with keep
         // false.
         if (!keep || data is null || length < TimeSpan.FromMilliseconds(400)) return null;
