@@ -158,7 +158,7 @@ public static class Installer
             {
                 UseShellExecute = true,
                 WorkingDirectory = InstallDir
-            });
+            })?.Dispose();
     }
 
     public static void Uninstall(bool removeData, IProgress<(double, string)> progress)
@@ -201,6 +201,7 @@ public static class Installer
     private static void StopRunningCopies()
     {
         foreach (var p in System.Diagnostics.Process.GetProcessesByName("Lumina"))
+            using (p)
             try
             {
                 // Reading MainModule can throw for processes this user can't inspect. An empty
@@ -260,6 +261,6 @@ public static class Installer
         {
             CreateNoWindow = true,
             UseShellExecute = false
-        });
+        })?.Dispose();
     }
 }

@@ -503,7 +503,7 @@ public sealed class SetupWindow : Window
         bool autostart = optStartup.IsChecked == true;
         bool shortcut = optDesktop.IsChecked == true;
         // Nothing selected means no extension at all, which is what an unchecked "Pass" box
-        // always meant. Sending an empty set would otherwise be read as "all of them".
+        // always meant: the installer registers none for an empty set.
         IReadOnlyCollection<string> which = optPass.IsChecked == true ? passBrowsers.ToArray() : [];
         var options = new InstallOptions(autostart, shortcut, which, LaunchAfter: false);
         // Created on the UI thread, so Report is posted back to that thread even though Install
@@ -593,7 +593,7 @@ public sealed class SetupWindow : Window
         Step(3, 4, panel);
     }
 
-    private void ShowError(string message)
+    private void ShowError(string message, Action? retry = null)
     {
         var panel = new DockPanel();
         var body = new StackPanel();
@@ -602,8 +602,8 @@ public sealed class SetupWindow : Window
         panel.Children.Add(body);
 
         // Try again calls StartInstall again, which rebuilds the progress panel and reads the
-        // current options.
-        var actions = Buttons(("Close", false, new Action(Close)), ("Try again", true, new Action(StartInstall)));
+        // current options; a failed removal goes back to its own screen instead.
+        var actions = Buttons(("Close", false, new Action(Close)), ("Try again", true, retry ?? StartInstall));
         DockPanel.SetDock(actions, Dock.Bottom);
         panel.Children.Insert(0, actions);
 
@@ -628,10 +628,19 @@ public sealed class SetupWindow : Window
                 // Removal is a two-step flow, so the dots show two positions instead of four.
                 Step(1, 2, ProgressPanel("Removing Lumina"));
                 // Removal also runs on a worker, reporting through the same Report method as the
-                // install.
-                await Task.Run(() => Installer.Uninstall(optWipe.IsChecked == true, new Progress<(double, string)>(Report)));
-                await Task.Delay(500);
-                Close();
+                // install. The switch is read and the progress made here on the UI thread.
+                bool wipe = optWipe.IsChecked == true;
+                var progress = new Progress<(double, string)>(Report);
+                try
+                {
+                    await Task.Run(() => Installer.Uninstall(wipe, progress));
+                    await Task.Delay(500);
+                    Close();
+                }
+                catch (Exception ex)
+                {
+                    ShowError(ex.Message, ShowRemove);
+                }
             }))
         );
         DockPanel.SetDock(actions, Dock.Bottom);
@@ -765,7 +774,9 @@ public sealed class SetupWindow : Window
         row.Child = grid;
 
         // A click anywhere on the row flips the switch. Clicks on the switch itself are skipped so
-        // the toggle does not happen twice.
+        // the toggle does not happen twice. The press is handled, so the window does not start a
+        // drag that would swallow the release.
+        row.MouseLeftButtonDown += (_, e) => e.Handled = true;
         row.MouseLeftButtonUp += (_, e) =>
         {
             if (e.OriginalSource is not CheckBox)

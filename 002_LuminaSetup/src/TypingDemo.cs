@@ -145,8 +145,9 @@ internal sealed class TypingDemo : Border
         script.Add((2200, Reset));
 
         timer.Tick += (_, _) => Next();
-        // Reset runs on every load, so a reloaded control starts from a blank line.
-        Loaded += (_, _) => { Reset(); timer.Start(); };
+        // Reset and a rewound script run on every load, so a reloaded control starts over from a
+        // blank line.
+        Loaded += (_, _) => { Reset(); step = 0; timer.Start(); };
         Unloaded += (_, _) => timer.Stop();
     }
 
