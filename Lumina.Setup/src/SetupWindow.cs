@@ -272,11 +272,9 @@ public sealed class SetupWindow : Window
         double delay = 0.25;
         foreach ((string icon, string title, string text) in new[]
         {
-            ("M3 7h18a1 1 0 0 1 1 1v8a1 1 0 0 1-1 1H3a1 1 0 0 1-1-1V8a1 1 0 0 1 1-1z M6 10.5h.01 M10 10.5h.01 M14 10.5h.01 M18 10.5h.01 M7.5 14h9",
-                "Smart suggestions", "Tab to accept, Alt+2 / Alt+3 for the others."),
-            ("M4 6h12 M4 10h9 M4 14h5 M12 16.5l3 3l6-7", "Grammar fixes in place", "See why, accept with Tab, or keep typing."),
-            ("M6 11h12a1 1 0 0 1 1 1v7a1 1 0 0 1-1 1H6a1 1 0 0 1-1-1v-7a1 1 0 0 1 1-1z M8 11V8a4 4 0 0 1 8 0v3 M12 15v2",
-                "Private by default", "Works offline. Your text never leaves your PC."),
+            (Vector.Keyboard, "Smart suggestions", "Tab to accept, Alt+2 / Alt+3 for the others."),
+            (Vector.GrammarCheck, "Grammar fixes in place", "See why, accept with Tab, or keep typing."),
+            (Vector.Lock, "Private by default", "Works offline. Your text never leaves your PC."),
         })
         {
             body.Children.Add(Feature(icon, title, text, delay));
@@ -684,11 +682,11 @@ public sealed class SetupWindow : Window
             Child = Vector.DrawOn(pathData, Color.FromRgb(169, 180, 255), 20, delay: delay, duration: 1.8),
         });
 
-        var text2 = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        text2.Children.Add(new TextBlock { Text = title, FontSize = 14.5, FontWeight = FontWeights.SemiBold });
-        text2.Children.Add(new TextBlock { Text = text, Foreground = Dim, FontSize = 12.5 });
-        Grid.SetColumn(text2, 1);
-        grid.Children.Add(text2);
+        var label = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        label.Children.Add(new TextBlock { Text = title, FontSize = 14.5, FontWeight = FontWeights.SemiBold });
+        label.Children.Add(new TextBlock { Text = text, Foreground = Dim, FontSize = 12.5 });
+        Grid.SetColumn(label, 1);
+        grid.Children.Add(label);
 
         return grid;
     }
@@ -729,8 +727,7 @@ public sealed class SetupWindow : Window
                 CornerRadius = new CornerRadius(10),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Background = new LinearGradientBrush(Accent, Violet, 45),
-                Child = Vector.DrawOn("M14.5 9.5a4 4 0 1 1-1.2 2.8 M13.3 12.3L4 21.5 M7 18.5l2 2 M9.5 16l2 2 M16.5 7.5h.01",
-                    Colors.White, 18, delay: 0.3, duration: 2),
+                Child = Vector.DrawOn(Vector.Key, Colors.White, 18, delay: 0.3, duration: 2),
             };
             grid.Children.Add(badge);
         }
@@ -834,7 +831,7 @@ public sealed class SetupWindow : Window
         style.Setters.Add(new Setter(Control.CursorProperty, System.Windows.Input.Cursors.Hand));
         style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(20, 0, 20, 0)));
         // A null focus visual removes the dashed focus rectangle around these buttons.
-        style.Setters.Add(new Setter(Control.FocusVisualStyleProperty, (Style?)null));
+        style.Setters.Add(new Setter(Control.FocusVisualStyleProperty, null));
 
         var template = new ControlTemplate(typeof(Button));
         var border = new FrameworkElementFactory(typeof(Border), "bd");
