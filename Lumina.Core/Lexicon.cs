@@ -115,7 +115,7 @@ public sealed class Lexicon(Store store, Settings s)
         int i = Array.BinarySearch(sorted, low, StringComparer.Ordinal);
         for (i = i < 0 ? ~i : i; i < sorted.Length && sorted[i].StartsWith(low, StringComparison.Ordinal); i++)
             if (sorted[i].Length > low.Length)
-                score[sorted[i]] = (words[sorted[i]].Form, (double)words[sorted[i]].Count);
+                score[sorted[i]] = (words[sorted[i]].Form, words[sorted[i]].Count);
         lock (store.Sync)
             foreach (var (w, e) in store.Words)
             {

@@ -29,7 +29,7 @@ public partial class App : System.Windows.Application {
         base.OnStartup(e);
         // Only the mutex handle is kept. Whether another copy is running is decided by the pipe
         // check on the next line.
-        bool created; mutex = new Mutex(false, MutexName, out created);
+        mutex = new Mutex(false, MutexName, out _);
         // If another copy answers on the pipe, it has just been told to show its window, so this
         // copy exits.
         if (PokeRunningCopy()) { Shutdown(); return; }

@@ -139,12 +139,12 @@ public sealed class Controller
     {
         if (S.PopupPosition == "dock")
         {
-            var (mx, mxw) = Win32.CursorPos();
-            var mon = Win32.MonitorWorkArea(mx, mxw);
+            var (cursorX, cursorY) = Win32.CursorPos();
+            var mon = Win32.MonitorWorkArea(cursorX, cursorY);
             // In dock mode the anchor is a zero-width point at the horizontal centre of the
             // cursor's monitor, 130 px above the bottom of its work area.
-            int cx8 = (mon.Left + mon.Right) / 2;
-            return new Win32.RECT { Left = cx8, Top = mon.Bottom - 130, Right = cx8, Bottom = mon.Bottom - 130 };
+            int centerX = (mon.Left + mon.Right) / 2;
+            return new Win32.RECT { Left = centerX, Top = mon.Bottom - 130, Right = centerX, Bottom = mon.Bottom - 130 };
         }
         // Anchor priority: explicit override, then the Win32 caret, then a UI Automation caret
         // under 2.5 s old, then a click under 90 s old, then the mouse position.
@@ -153,8 +153,8 @@ public sealed class Controller
         if (Uia.Caret is { } uc && DateTime.UtcNow - Uia.CaretTs < TimeSpan.FromSeconds(2.5)) return uc;
         if (lastClick is { } lc && DateTime.UtcNow - lc.Ts < TimeSpan.FromSeconds(90))
             return new Win32.RECT { Left = lc.X, Top = lc.Y, Right = lc.X + 2, Bottom = lc.Y + 22 };
-        var (mx2, mxw2) = Win32.CursorPos();
-        return new Win32.RECT { Left = mx2, Top = mxw2, Right = mx2 + 2, Bottom = mxw2 + 22 };
+        var (x, y) = Win32.CursorPos();
+        return new Win32.RECT { Left = x, Top = y, Right = x + 2, Bottom = y + 22 };
     }
 
     private void Place(GlassPopup w, string prefer = "below") =>
@@ -474,7 +474,7 @@ public sealed class Controller
                             // Offset of the last line within the tracked text. With Trimmed 0,
                             // Line "ab\ncd" (length 5) and last line "cd" (length 2), the offset
                             // is 3.
-                            RunCheck(line, (Tracker.Trimmed) + Tracker.Line.Length - line.Length);
+                            RunCheck(line, Tracker.Trimmed + Tracker.Line.Length - line.Length);
                             if (Session != null) OpenCard();
                         }
                         else
@@ -711,7 +711,6 @@ public sealed class Controller
         // With a 600 ms tick, diagnostics are written once at about 6 s and once at about 18 s.
         if (ticks is 10 or 30) WriteDiagnostics();
 
-        var sync = Tracker;
         if (S.LlmLineSuggestions && Ai.Ready && !Ai.UsesCloud && !busyAi)
         {
             var idle = DateTime.UtcNow - lastChange;
@@ -719,18 +718,18 @@ public sealed class Controller
             // over 0.9 s, mid-line after a space, with no word in progress and no open view. The
             // sentence must have at least 3 words, the context must allow it, and the engine must
             // not be paused.
-            if (sync.Seq != lastSeqSeen && idle > TimeSpan.FromSeconds(0.9) && sync.Word.Length == 0
-                && sync.Line.EndsWith(' ') && sync.View == null
-                && sync.Line[sync.SentStart..].Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 3
+            if (Tracker.Seq != lastSeqSeen && idle > TimeSpan.FromSeconds(0.9) && Tracker.Word.Length == 0
+                && Tracker.Line.EndsWith(' ') && Tracker.View == null
+                && Tracker.Line[Tracker.SentStart..].Split(' ', StringSplitOptions.RemoveEmptyEntries).Length >= 3
                 && Ctxt.Cur.Allowed && !Engine.Paused)
             {
-                lastSeqSeen = sync.Seq;
+                lastSeqSeen = Tracker.Seq;
                 // The seq captured at request time travels with the result, so the suggestion is
                 // tied to the text it was asked for.
-                int seq = sync.Seq;
+                int seq = Tracker.Seq;
                 // Sends at most the last 400 characters. A 1000-character line sends characters
                 // 600 to 999, and a 50-character line is sent whole.
-                var ctx = sync.Line[^Math.Min(400, sync.Line.Length)..];
+                var ctx = Tracker.Line[^Math.Min(400, Tracker.Line.Length)..];
                 // busyAi is set before the task starts and cleared in finally. This means a failed
                 // or throwing request never blocks later suggestions.
                 busyAi = true;

@@ -76,7 +76,6 @@ public sealed class ContextTracker
     /// <summary>Re-evaluate against the given (or current) foreground window.</summary>
     public Context Refresh(nint hwnd = 0)
     {
-        var s = this.s;
         if (hwnd == 0)
             hwnd = Win32.GetForegroundWindow();
         uint pid = hwnd != 0 ? Win32.PidOf(hwnd) : 0;

@@ -71,10 +71,9 @@ public sealed class TypingStats
     /// <summary>Store a run and (when earned) a new best. True = new best.</summary>
     public bool Record(GameConfig cfg, GameResult r, DateTime now)
     {
-        var when = now;
         var run = new TypingRun
         {
-            Date = when,
+            Date = now,
             Mode = cfg.Key,
             Wpm = r.Wpm,
             Raw = r.Raw,
@@ -86,7 +85,7 @@ public sealed class TypingStats
         // to cover a streak of over a year.
         if (History.Count > 50)
             History.RemoveRange(0, History.Count - 50);
-        var day = when.ToString("yyyy-MM-dd");
+        var day = now.ToString("yyyy-MM-dd");
         if (!Days.Contains(day)) Days.Add(day);
         if (Days.Count > 400)
             Days.RemoveRange(0, Days.Count - 400);

@@ -223,10 +223,7 @@ public sealed class OnboardingWindow : Window
         Anim.SlideIn(scene, dx: 40 * dir, ms: 380);
         if (old is not null)
         {
-            // Captured in its own local so the completion callback removes this exact scene even
-            // if later navigation replaces it.
-            var leaving = old;
-            Anim.SlideOut(leaving, dx: -40 * dir, done: () => stage.Children.Remove(leaving));
+            Anim.SlideOut(old, dx: -40 * dir, done: () => stage.Children.Remove(old));
         }
 
         title.Text = Steps[i].Title;
