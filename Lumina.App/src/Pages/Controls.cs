@@ -9,7 +9,7 @@ namespace Lumina.App.Pages;
 /// <summary>Row of round colour swatches; clicking one selects it and raises Changed.</summary>
 public sealed class Swatches : StackPanel
 {
-    public static readonly string[] Colors_ =
+    public static readonly string[] Palette =
         { "#7C8CFF", "#0A84FF", "#64D2FF", "#30D158", "#FFD60A",
           "#FF9F0A", "#FF6B7A", "#BF5AF2", "#FF375F" };
     private string current;
@@ -25,7 +25,7 @@ public sealed class Swatches : StackPanel
     private void Paint()
     {
         Children.Clear();
-        foreach (string c in Colors_)
+        foreach (string c in Palette)
         {
             bool on = c.Equals(current, StringComparison.OrdinalIgnoreCase);
             var dot = new Border

@@ -14,12 +14,12 @@ namespace Lumina.App.Pages;
 /// </summary>
 public sealed class OverviewPage : Page
 {
-    private readonly TextBlock statusT = new()
+    private readonly TextBlock statusTitle = new()
     {
         FontFamily = Theme.DisplayFont, FontSize = 21, FontWeight = FontWeights.SemiBold
     };
 
-    private readonly TextBlock statusS = new()
+    private readonly TextBlock statusDetail = new()
     {
         FontSize = 13, Foreground = Theme.Brush(Theme.TextDim), TextWrapping = TextWrapping.Wrap,
         Margin = new Thickness(0, 3, 0, 0)
@@ -47,8 +47,8 @@ public sealed class OverviewPage : Page
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        stack.Children.Add(statusT);
-        stack.Children.Add(statusS);
+        stack.Children.Add(statusTitle);
+        stack.Children.Add(statusDetail);
         grid.Children.Add(stack);
         master.VerticalAlignment = VerticalAlignment.Center;
         Grid.SetColumn(master, 1);
@@ -102,19 +102,19 @@ public sealed class OverviewPage : Page
 
         var tip = Hint("");
         tip.Inlines.Add(new System.Windows.Documents.Run("Tip: open the "));
-        var pg = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run("Playground"))
+        var playgroundLink = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run("Playground"))
         {
             Foreground = Theme.Brush(Theme.Info)
         };
-        pg.Click += (_, _) => window.ShowPage("playground");
-        tip.Inlines.Add(pg);
+        playgroundLink.Click += (_, _) => window.ShowPage("playground");
+        tip.Inlines.Add(playgroundLink);
         tip.Inlines.Add(new System.Windows.Documents.Run(" to try everything without leaving this window, or warm up in "));
-        var gm = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run("Typing practice"))
+        var gameLink = new System.Windows.Documents.Hyperlink(new System.Windows.Documents.Run("Typing practice"))
         {
             Foreground = Theme.Brush(Theme.Info)
         };
-        gm.Click += (_, _) => window.ShowPage("game");
-        tip.Inlines.Add(gm);
+        gameLink.Click += (_, _) => window.ShowPage("game");
+        tip.Inlines.Add(gameLink);
         tip.Inlines.Add(new System.Windows.Documents.Run("."));
         Body.Children.Add(tip);
     }
@@ -196,20 +196,19 @@ public sealed class OverviewPage : Page
     /// </summary>
     public override void Refresh()
     {
-        var ctrl = Ctrl;
         // "Running" needs both the setting on and the engine not paused; enabled but paused shows
         // as paused.
-        var running = S.Enabled && !ctrl.Engine.Paused;
+        var running = S.Enabled && !Ctrl.Engine.Paused;
         master.IsChecked = S.Enabled;
-        statusT.Text = running ? "Lumina is on" : S.Enabled ? "Lumina is paused" : "Lumina is off";
-        statusS.Text = !S.Enabled
+        statusTitle.Text = running ? "Lumina is on" : S.Enabled ? "Lumina is paused" : "Lumina is off";
+        statusDetail.Text = !S.Enabled
             ? "Turn it on to get suggestions and corrections everywhere you type."
-            : ctrl.Engine.Paused ? "Paused with your shortcut. Press it again to resume."
-            : !ctrl.Lex.Ready.IsSet ? "Loading dictionary…"
-            : !ctrl.Engine.HookOk ? "Keyboard hook not active yet…"
+            : Ctrl.Engine.Paused ? "Paused with your shortcut. Press it again to resume."
+            : !Ctrl.Lex.Ready.IsSet ? "Loading dictionary…"
+            : !Ctrl.Engine.HookOk ? "Keyboard hook not active yet…"
             : "Watching for typing system-wide. Passwords and private windows are always skipped.";
 
-        var stats = ctrl.Stats();
+        var stats = Ctrl.Stats();
         foreach (var (key, tile) in tiles)
         {
             tile.SetValue(stats.GetValueOrDefault(key));

@@ -45,19 +45,19 @@ public sealed class ResultsView : StackPanel
         hero.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         hero.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         hero.ColumnDefinitions.Add(new ColumnDefinition());
-        var l1 = new StackPanel();
-        l1.Children.Add(new TextBlock { Text = "WPM", FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Theme.Brush(Theme.TextFaint) });
+        var wpmColumn = new StackPanel();
+        wpmColumn.Children.Add(new TextBlock { Text = "WPM", FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Theme.Brush(Theme.TextFaint) });
         wpm.SetResourceReference(TextBlock.ForegroundProperty, "AccentBrush");
-        l1.Children.Add(wpm);
-        var l2 = new StackPanel { Margin = new Thickness(40, 0, 0, 0) };
-        l2.Children.Add(new TextBlock { Text = "ACCURACY", FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Theme.Brush(Theme.TextFaint) });
-        l2.Children.Add(acc);
-        Grid.SetColumn(l2, 1);
+        wpmColumn.Children.Add(wpm);
+        var accuracyColumn = new StackPanel { Margin = new Thickness(40, 0, 0, 0) };
+        accuracyColumn.Children.Add(new TextBlock { Text = "ACCURACY", FontSize = 13, FontWeight = FontWeights.Bold, Foreground = Theme.Brush(Theme.TextFaint) });
+        accuracyColumn.Children.Add(acc);
+        Grid.SetColumn(accuracyColumn, 1);
         Grid.SetColumn(bestBadge, 2);
         // The confetti shares the badge's column so the burst comes from behind the badge; the
         // badge is added after it so it draws on top.
         Grid.SetColumn(confetti, 2);
-        hero.Children.Add(l1); hero.Children.Add(l2); hero.Children.Add(confetti); hero.Children.Add(bestBadge);
+        hero.Children.Add(wpmColumn); hero.Children.Add(accuracyColumn); hero.Children.Add(confetti); hero.Children.Add(bestBadge);
         Children.Add(hero);
 
         mode.Margin = new Thickness(2, 4, 0, 16);

@@ -159,7 +159,7 @@ public sealed class GrammarCard : GlassPopup
         // An empty list closes the card instead of indexing into it.
         if (issues.Count == 0) { CloseCard(); return; }
         var it = issues[i];
-        (string t, string c) = GrammarInfo.Categories.TryGetValue(it.Category, out var cat2) ? cat2 : ("Suggestion", "#7C8CFF");
+        (string t, string c) = GrammarInfo.Categories.TryGetValue(it.Category, out var category) ? category : ("Suggestion", "#7C8CFF");
         dot.Background = Theme.Brush(c);
         cat.Text = t.ToUpperInvariant();
         pos.Text = $"{i + 1} of {issues.Count}";
