@@ -78,9 +78,9 @@ public sealed class PrivacyPage : Page
         // ---- title keywords ----------------------------------------------------
 
         Body.Children.Add(Section("Window title keywords"));
-        var kw = new ListEditor(S.TitleKeywords, "e.g. Incognito", null, 120);
-        kw.Changed += v => { S.TitleKeywords = v; Save(); };
-        Body.Children.Add(new Card().Add(kw));
+        var keywords = new ListEditor(S.TitleKeywords, "e.g. Incognito", null, 120);
+        keywords.Changed += v => { S.TitleKeywords = v; Save(); };
+        Body.Children.Add(new Card().Add(keywords));
     }
 
     public override void Refresh()

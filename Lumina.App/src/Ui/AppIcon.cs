@@ -13,9 +13,9 @@ public static class AppIcon
 {
     public static void Paint(DrawingContext dc, Rect r, Color accent)
     {
-        var blob = new LinearGradientBrush(Lighten(accent, 1.35), Darken(accent, 1.5), new Point(0, 0), new Point(1, 1));
+        var tile = new LinearGradientBrush(Lighten(accent, 1.35), Darken(accent, 1.5), new Point(0, 0), new Point(1, 1));
         // Corner radius is 28% of the tile width.
-        dc.DrawRoundedRectangle(blob, null, r, r.Width * 0.28, r.Width * 0.28);
+        dc.DrawRoundedRectangle(tile, null, r, r.Width * 0.28, r.Width * 0.28);
 
         double cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2, s = r.Width * 0.27;
         static Point P(double x, double y) => new(x, y);
